@@ -79,9 +79,9 @@ var acoes = {
         var r = await pedir('GET', caminho);
         if (r.status === 404) { avisar('Esse modelo não existe.'); return; }
         if (!r.ok) { await erro(r); return; }
-        var url = URL.createObjectURL(await r.blob()), item;
-        if ($('extensao').value === 'png') { item = document.createElement('img'); item.src = url; }
-        else { item = document.createElement('a'); item.href = url; item.download = $('modelo').value + '.docx'; item.textContent = 'Baixar modelo'; }
+        var item;
+        if ($('extensao').value === 'png') { item = document.createElement('img'); item.src = caminho; }
+        else { item = document.createElement('a'); item.href = caminho; item.download = $('modelo').value + '.docx'; item.textContent = 'Baixar modelo'; }
         $('mostra').replaceChildren(item);
     }
 };
