@@ -6,7 +6,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text;
-using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
@@ -16,6 +15,8 @@ public sealed class Instancia : IDisposable
     public readonly string Home = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
     public string Dados { get { return Path.Combine(Home, ".local/share/ControleEscalasPro/dados"); } }
     public readonly HttpClient Http = new HttpClient();
+    public static readonly string Raiz = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
+    public string DadosIniciais;
     Process processo;
 
     public Instancia() { Directory.CreateDirectory(Home); }
@@ -23,8 +24,7 @@ public sealed class Instancia : IDisposable
     public Instancia Iniciar()
     {
         var porta = Interlocked.Increment(ref proxima);
-        var raiz = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
-        var inicio = new ProcessStartInfo("setsid", Path.Combine(raiz, "iniciar.sh"))
+        var inicio = new ProcessStartInfo("setsid", Path.Combine(Raiz, "iniciar.sh"))
         { UseShellExecute = false, RedirectStandardOutput = true };
         inicio.EnvironmentVariables["HOME"] = Home;
         inicio.EnvironmentVariables["ESCALAS_PORTA"] = porta.ToString();
@@ -33,6 +33,7 @@ public sealed class Instancia : IDisposable
         while ((linha = processo.StandardOutput.ReadLine()) != null && !linha.StartsWith("Tela: ")) { }
         Assert.NotNull(linha);
         Http.BaseAddress = new Uri(linha.Substring(6));
+        DadosIniciais = File.ReadAllText(Path.Combine(Dados, "dados.json"));
         return this;
     }
 
@@ -65,7 +66,7 @@ public class ProgramaTestes : IClassFixture<Instancia>
         Assert.Equal("text/html", Tipo(p.Pedir("GET", "/")));
         Assert.Equal("text/javascript", Tipo(p.Pedir("GET", "/tela.js")));
         Assert.Equal("image/x-icon", Tipo(p.Pedir("GET", "/icone.ico")));
-        Assert.Equal("{}", File.ReadAllText(Path.Combine(p.Dados, "dados.json")).Trim());
+        Assert.Equal(File.ReadAllText(Path.Combine(Instancia.Raiz, "src", "vazio.json")), p.DadosIniciais);
     }
 
     [Fact]
