@@ -305,19 +305,24 @@ static class Programa
             // uma folha de cada vez
             lock (TravaPdf)
             {
-                // The body sent by the page becomes the HTML that Atender returns for /folha.
-                folha = c.Corpo;
-                var pronto = new TaskCompletionSource<byte[]>();
-                // Imprimir creates a control, so it is posted to the window thread; its result
-                // comes back through the TaskCompletionSource.
-                NaJanela(() => Imprimir(pronto));
-                // Waiting blocks this pool thread, not the window. The timeout is an
-                // InvalidOperationException, so its own text reaches the page, while other errors
-                // get the generic message.
-                if (!pronto.Task.Wait(TimeSpan.FromMinutes(2)))
-                    throw new InvalidOperationException("O PDF demorou demais. Tente com menos pessoas.");
-                c.Tipo = "application/pdf";
-                return pronto.Task.Result;
+                try
+                {
+                    // The body sent by the page becomes the HTML that Atender returns for /folha.
+                    folha = c.Corpo;
+                    var pronto = new TaskCompletionSource<byte[]>();
+                    // Imprimir creates a control, so it is posted to the window thread; its result
+                    // comes back through the TaskCompletionSource.
+                    NaJanela(() => Imprimir(pronto));
+                    // Waiting blocks this pool thread, not the window. The timeout is an
+                    // InvalidOperationException, so its own text reaches the page, while other errors
+                    // get the generic message.
+                    if (!pronto.Task.Wait(TimeSpan.FromMinutes(2)))
+                        throw new InvalidOperationException("O PDF demorou demais. Tente com menos pessoas.");
+                    c.Tipo = "application/pdf";
+                    return pronto.Task.Result;
+                }
+                // a folha sai antes de soltar a trava, para não apagar a da próxima requisição
+                finally { folha = null; }
             }
         }
         catch (Exception e)
@@ -326,7 +331,6 @@ static class Programa
             return Encoding.UTF8.GetBytes(e is InvalidOperationException
                 ? e.Message : "Não consegui gerar o PDF. Tente de novo ou use a opção Excel.");
         }
-        finally { folha = null; }
     }
 
     /// <summary>
