@@ -897,9 +897,9 @@ static class Programa
                 corpo = Converter(c);
             else if (escreve && caminho == "/pdf")
                 corpo = PdfDaPagina(c);
-            else if (c.Metodo == "PUT" && caminho == "/comunicado")
+            else if (escreve && caminho == "/comunicado")
                 corpo = Comunicado(c);
-            else if (c.Metodo == "PUT" && caminho == "/comunicados-fim")
+            else if (escreve && caminho == "/comunicados-fim")
             {
                 // Word is closed after a batch of notices, and the folder is opened in Explorer
                 // only if it passes the same prefix check and exists.
@@ -915,7 +915,7 @@ static class Programa
                 // dados\modelos\abc.png.
                 var arq = Path.Combine(Pasta, "modelos", caminho.Substring(9));
                 // A saved template can't be replaced: 409 when the file already exists.
-                if (c.Metodo == "PUT")
+                if (escreve)
                 {
                     // um modelo guardado não é trocado
                     if (File.Exists(arq)) c.Status = 409;
