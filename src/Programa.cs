@@ -240,7 +240,7 @@ static class Programa
         }
         catch (Exception e)
         {
-            MessageBox.Show(e is Microsoft.Web.WebView2.Core.WebView2RuntimeNotFoundException
+            MessageBox.Show(e is WebView2RuntimeNotFoundException
                 ? "Falta neste computador o WebView2, um componente gratuito da Microsoft que já vem na maioria dos Windows 10 e 11.\n\n" +
                   "Procure por \"WebView2 Runtime\" no site da Microsoft, instale e abra o programa de novo."
                 : "Não consegui abrir a tela.\n\n" + e.Message, "Faz a Escala");
@@ -258,8 +258,7 @@ static class Programa
         var espera = e.GetDeferral();
         // Only the path is kept and the query is dropped: ".../modelos/a1.png?x=1" becomes
         // "/modelos/a1.png".
-        var caminho = new Uri(e.Request.Uri).AbsolutePath;
-        var pedido = new Pedido { Metodo = e.Request.Method, Caminho = caminho };
+        var pedido = new Pedido { Metodo = e.Request.Method, Caminho = new Uri(e.Request.Uri).AbsolutePath };
         foreach (var h in e.Request.Headers)
             pedido.Entrada[h.Key] = h.Value;
         using (var corpo = new MemoryStream())
@@ -509,7 +508,7 @@ static class Programa
             try
             {
                 using (var envio = pedido.GetRequestStream()) envio.Write(corpo, 0, corpo.Length);
-                using (var resposta = (HttpWebResponse)pedido.GetResponse())
+                using (var resposta = pedido.GetResponse())
                 using (var leitor = new StreamReader(resposta.GetResponseStream()))
                     nova = leitor.ReadToEnd().Trim();
             }
