@@ -9,7 +9,7 @@ class Pedido
 {
     public string Metodo;                 // GET, POST, ...
     public string Caminho;
-    public string Tipo;                   // Content-Type recebido
+    public string Tipo;                   // Content-Type da resposta
     public byte[] Corpo;                  // corpo bruto
 
     public string Cabecalho(string nome)

@@ -782,11 +782,11 @@ static class Programa
         if (!pasta.StartsWith("COMUNICADOS - ") || nome == "") throw new ArgumentException("X-Pasta");
         if (c.Cabecalho("X-Nova") == "1")
         {
-            var base_ = pasta;
+            var nomeBase = pasta;
             var n = 2;
             // X-Nova "1" picks the first free name: if "COMUNICADOS - X" and "COMUNICADOS - X (2)"
             // exist, it becomes "COMUNICADOS - X (3)".
-            while (Directory.Exists(Path.Combine(Downloads, pasta))) { pasta = base_ + " (" + n + ")"; n++; }
+            while (Directory.Exists(Path.Combine(Downloads, pasta))) { pasta = nomeBase + " (" + n + ")"; n++; }
         }
         c.Saida["X-Pasta"] = Uri.EscapeDataString(pasta);  // a tela fica sabendo o nome que a pasta recebeu
         var destino = Path.Combine(Downloads, pasta);
